@@ -1,0 +1,27 @@
+using System;
+using ZENMETRA.Common.Types.Exceptions;
+
+namespace ZENMETRA.Platform.Services.Client.Exceptions
+{
+    /// <summary>
+    /// Thrown on the client by AfterReceiveReply when the reply's AuthenticationResult header
+    /// reports anything but success.
+    /// </summary>
+    public class NServiceAuthorizationException : NExceptionBase
+    {
+        public NServiceAuthorizationException()
+            : base()
+        {
+        }
+
+        public NServiceAuthorizationException(string message)
+            : base(message)
+        {
+        }
+
+        public NServiceAuthorizationException(string message, Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+}

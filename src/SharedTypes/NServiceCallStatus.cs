@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace ZENMETRA.Platform.Services.Client.SharedTypes
+{
+    /// <summary>
+    /// OK is 0, so the default value reads as OK.
+    /// </summary>
+    [DataContract(Name = "NServiceCallStatus", Namespace = "http://www.vendor.example/ZENMETRA/Services/")]
+    public enum NServiceCallStatus
+    {
+        [EnumMember]
+        OK = 0,
+
+        [EnumMember]
+        Error
+    }
+}
