@@ -136,6 +136,11 @@ namespace ZENMETRA.Platform.Services.Client.Base
       return ((RefCountObject)refCountObject.GetValue(index)).SvcRef;
     }
 
+    private int GetWcfServiceIndex(T svcRef)
+    {
+      return Array.FindIndex(refCountObject, rc => ReferenceEquals(rc.SvcRef, svcRef));
+    }
+
     private RefCountObject GetLeastUsedObject(out int index)
     {
       RefCountObject lMin = null;
