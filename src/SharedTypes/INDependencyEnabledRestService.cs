@@ -1,6 +1,7 @@
 namespace ZENMETRA.Platform.Services.Client.SharedTypes
 {
     using System.ServiceModel;
+    using System.ServiceModel.Web;
 
     using SwaggerWcf.Attributes;
 
@@ -15,6 +16,11 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
         /// one of insert, delete, update or truncate, subscriberid is a GUID string, and
         /// changeditems is a JSON array of key-value objects.
         /// </summary>
+        [OperationContract]
+        [WebInvoke(Method = "GET",
+                    UriTemplate = "/changeoccuredwithsubscriberid?operationtype={operationtype}&subscriberid={subscriberid}&changeditems={changeditems}",
+                    ResponseFormat = WebMessageFormat.Json,
+                    RequestFormat = WebMessageFormat.Json)]
         NServiceCallResult ChangeOccuredWithSubscriberId([SwaggerWcfParameter(Required = true,
                                                                             Description = "Db operation type: insert, delete, update,truncate")] string operationtype,
                                                         [SwaggerWcfParameter(Required = true,
@@ -25,6 +31,11 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
         /// <summary>
         /// Same as above, but the change is identified by a table name instead of a subscriber id.
         /// </summary>
+        [OperationContract]
+        [WebInvoke(Method = "GET",
+                    UriTemplate = "/changeoccuredwithtablename?operationtype={operationtype}&table={table}&changeditems={changeditems}",
+                    ResponseFormat = WebMessageFormat.Json,
+                    RequestFormat = WebMessageFormat.Json)]
         NServiceCallResult ChangeOccuredWithTableName([SwaggerWcfParameter(Required = true,
                                                                             Description = "Db operation type: insert, delete, update,truncate")] string operationtype,
                                                       [SwaggerWcfParameter(Required = true,

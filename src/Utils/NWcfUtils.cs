@@ -74,7 +74,8 @@ namespace ZENMETRA.Platform.Services.Client.Utils
             {
                 throw new Exception("Connection address not found. Error reading connection address");
             }
-            if (!address.StartsWith("net.tcp:"))
+            // An address that names its own scheme (http://, https://) is kept as it is.
+            if (!address.StartsWith("net.tcp:") && !address.Contains("://"))
             {
                 address = string.Format("net.tcp:{0}", address);
             }
@@ -210,7 +211,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
         public static NetTcpBinding InitNetTCPBinding(SecurityMode mode = SecurityMode.None, bool portSharing = true,
             bool reliableSession = false)
         {
-            return new NetTcpBinding(mode, reliableSession)
+            var binding = new NetTcpBinding(mode, reliableSession)
             {
                 OpenTimeout = TimeSpan.FromSeconds(5),
                 CloseTimeout = TimeSpan.FromSeconds(2),
@@ -220,7 +221,6 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                 ReceiveTimeout = TimeSpan.MaxValue,
                 MaxBufferPoolSize = Int32.MaxValue,
                 PortSharingEnabled = portSharing,
-                ReliableSession = {Enabled = reliableSession, Ordered = true, InactivityTimeout = TimeSpan.MaxValue},
                 ReaderQuotas =
                     new XmlDictionaryReaderQuotas
                     {
@@ -231,6 +231,14 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                         MaxNameTableCharCount = Int32.MaxValue
                     }
             };
+            // Mono's NetTcpBinding has no reliable session: its ReliableSession is null there.
+            if (binding.ReliableSession != null)
+            {
+                binding.ReliableSession.Enabled = reliableSession;
+                binding.ReliableSession.Ordered = true;
+                binding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
+            }
+            return binding;
         }
 
         /// <summary>
