@@ -1,5 +1,6 @@
 // Stand-in server: hosts one StandInService, in place of the maker's services, over net.tcp
-// (INService, the duplex INDuplexService and the authorization-controlled contract), basic HTTP
+// (INDependencyEnabledRestService, which is an INService, the duplex INDuplexService and the
+// authorization-controlled contract), basic HTTP
 // (INService) and REST (INDependencyEnabledRestService and the authorization-controlled contract).
 using System;
 using System.Collections.Generic;
@@ -49,7 +50,7 @@ namespace ZENMETRA.StandInServer
     {
       Service = new StandInService(ClientValidationTimeoutSecs, AcceptedToken);
       var host = new ServiceHost(Service);
-      AddEndpoint(host, typeof(INService), NWcfUtils.InitNetTCPBinding(), NetTcpAddress);
+      AddEndpoint(host, typeof(INDependencyEnabledRestService), NWcfUtils.InitNetTCPBinding(), NetTcpAddress);
       AddEndpoint(host, typeof(INDuplexService), NWcfUtils.InitNetTCPBinding(SecurityMode.None, true, true), DuplexAddress);
       AddEndpoint(host, typeof(INAuthorizedService), NWcfUtils.InitNetTCPBinding(), AuthorizedAddress);
       AddEndpoint(host, typeof(INService), NWcfUtils.InitBasicHttpBinding(), HttpAddress);
