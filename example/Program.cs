@@ -2,6 +2,7 @@
 // stand-in server (stubs/StandInServer) at the addresses in App.config.
 // Usage: mono ZENMETRA.Example.exe <insert|delete|update|truncate> <table> <changed items as a JSON array>
 using System;
+using System.Threading;
 using ZENMETRA.Platform.Services.Client.Base;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
 using ZENMETRA.Platform.Services.Client.Utils;
@@ -26,6 +27,28 @@ namespace ZENMETRA.Example
     protected override string Msg_ServiceFaulted() { return "REST connection faulted"; }
   }
 
+  /// <summary>Prints the first heartbeat, then keeps the base class's watchdog going.</summary>
+  public class ExampleCallback : NWcfCallbackHandlerBase, INServiceCallback
+  {
+    public static readonly ManualResetEvent FirstIsAlive = new ManualResetEvent(false);
+
+    void INServiceCallback.IsAlive()
+    {
+      IsAlive();
+      FirstIsAlive.Set();
+    }
+  }
+
+  public class DuplexConnection : NWcfClientConnectDuplexBase<INDuplexService, ExampleCallback, DuplexConnection>
+  {
+    protected override NSubscribeResult SubscribeClient(INDuplexService proxy, string subscriberInfo) { return proxy.Subscribe(subscriberInfo); }
+    protected override string GetClientConnAddrKey() { return "DuplexConnectionAddr"; }
+    protected override string Msg_EndPointNotFoundException() { return "Duplex address not found"; }
+    protected override string Msg_ServiceClosing() { return null; }
+    protected override string Msg_ServiceClosed() { return null; }
+    protected override string Msg_ServiceFaulted() { return "Duplex connection faulted"; }
+  }
+
   public static class Program
   {
     public static int Main(string[] args)
@@ -48,6 +71,17 @@ namespace ZENMETRA.Example
       rest.Call(proxy => Print("Ping over REST", proxy.Ping()), onError);
       rest.Call(proxy => Print("ChangeOccuredWithTableName over REST", proxy.ChangeOccuredWithTableName(args[0], args[1], args[2])), onError);
       rest.Disconnect();
+
+      var duplex = DuplexConnection.Instance();
+      duplex.Connect();
+      var subscription = duplex.Subscribe("example");
+      Print("Subscribe over duplex net.tcp", subscription);
+      Console.WriteLine("Subscription: " + subscription.Subscription);
+      Console.WriteLine(ExampleCallback.FirstIsAlive.WaitOne(TimeSpan.FromSeconds(3 * subscription.ClientValidationTimeoutSecs + 1))
+        ? "IsAlive heartbeat received from the server" : "No heartbeat from the server");
+      // Mono's duplex channel waits out its close timeout (a minute) before the library aborts it.
+      Console.WriteLine("Disconnecting the duplex connection");
+      duplex.Disconnect();
       return 0;
     }
 

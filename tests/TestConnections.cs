@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.ServiceModel.Channels;
 using ZENMETRA.Platform.Services.Client.Base;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
@@ -56,7 +57,41 @@ namespace ZENMETRA.Platform.Services.Client.Tests
     protected override string Msg_ServiceFaulted() { return null; }
   }
 
-  public class DuplexCallback : NWcfCallbackHandlerBase
+  public class DuplexCallback : NWcfCallbackHandlerBase, INServiceCallback
   {
+    public int IsAliveCount;
+
+    void INServiceCallback.IsAlive()
+    {
+      Interlocked.Increment(ref IsAliveCount);
+      IsAlive();
+    }
+  }
+
+  public class DuplexConnection : NWcfClientConnectDuplexBase<INDuplexService, DuplexCallback, DuplexConnection>
+  {
+    public string Key = "DuplexTestAddr";
+    public int AfterConnectCount, CheckAliveExpiredCount;
+
+    public DuplexConnection()
+    {
+      AfterConnect += () => Interlocked.Increment(ref AfterConnectCount);
+    }
+
+    public DuplexCallback Callback { get { return CallbackRef(); } }
+
+    protected override DuplexCallback CreateCallback()
+    {
+      var callback = base.CreateCallback();
+      callback.CheckAliveExpired += () => Interlocked.Increment(ref CheckAliveExpiredCount);
+      return callback;
+    }
+
+    protected override NSubscribeResult SubscribeClient(INDuplexService proxy, string subscriberInfo) { return proxy.Subscribe(subscriberInfo); }
+    protected override string GetClientConnAddrKey() { return Key; }
+    protected override string Msg_EndPointNotFoundException() { return "not found"; }
+    protected override string Msg_ServiceClosing() { return null; }
+    protected override string Msg_ServiceClosed() { return null; }
+    protected override string Msg_ServiceFaulted() { return null; }
   }
 }

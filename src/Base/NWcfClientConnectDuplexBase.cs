@@ -174,7 +174,11 @@ namespace ZENMETRA.Platform.Services.Client.Base
             }, true, null, 2, false);
 
             reconnectTimer.Enabled = false;
-            reconnectTimer.Interval = TimeSpan.FromSeconds(result.ClientValidationTimeoutSecs).TotalMilliseconds;
+            // An error result carries no timeout (0), which is no valid interval: the delay stays.
+            if (result.ClientValidationTimeoutSecs > 0)
+            {
+                reconnectTimer.Interval = TimeSpan.FromSeconds(result.ClientValidationTimeoutSecs).TotalMilliseconds;
+            }
             return result;
         }
 
