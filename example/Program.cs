@@ -2,10 +2,15 @@
 // stand-in server (stubs/StandInServer) at the addresses in App.config.
 // Usage: mono ZENMETRA.Example.exe <insert|delete|update|truncate> <table> <changed items as a JSON array>
 using System;
+using System.ServiceModel;
 using System.Threading;
+using ZENMETRA.Common.Utils.Settings;
 using ZENMETRA.Platform.Services.Client.Base;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
 using ZENMETRA.Platform.Services.Client.Utils;
+using ZENMETRA.Platform.Services.Hosting.Attributes;
+using ZENMETRA.Security.OAuth;
+using ZENMETRA.Security.OAuth.Results;
 
 namespace ZENMETRA.Example
 {
@@ -25,6 +30,29 @@ namespace ZENMETRA.Example
     protected override string Msg_ServiceClosing() { return null; }
     protected override string Msg_ServiceClosed() { return null; }
     protected override string Msg_ServiceFaulted() { return "REST connection faulted"; }
+  }
+
+  /// <summary>The service's contract whose connections need authorization, as the client declares it.</summary>
+  [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INAuthorizedService")]
+  [AuthorizationControlledConnect]
+  public interface INAuthorizedService : INRestService
+  {
+  }
+
+  /// <summary>Supplies the application's token from the setting that GetTokenKey names.</summary>
+  public class AuthorizedConnection : NWcfClientConnectBase<INAuthorizedService, AuthorizedConnection>
+  {
+    public AuthorizedConnection()
+    {
+      OAuthIdentityManager.OnGetToken += () => new OAuthTokenResult { AccessToken = NAppSettings.ReadSetting(GetTokenKey(), "") };
+    }
+
+    protected override int GetNumberOfConnections() { return 1; }
+    protected override string GetClientConnAddrKey() { return "AuthorizedConnectionAddr"; }
+    protected override string Msg_EndPointNotFoundException() { return "Authorized service address not found"; }
+    protected override string Msg_ServiceClosing() { return null; }
+    protected override string Msg_ServiceClosed() { return null; }
+    protected override string Msg_ServiceFaulted() { return "Authorized service connection faulted"; }
   }
 
   /// <summary>Prints the first heartbeat, then keeps the base class's watchdog going.</summary>
@@ -71,6 +99,10 @@ namespace ZENMETRA.Example
       rest.Call(proxy => Print("Ping over REST", proxy.Ping()), onError);
       rest.Call(proxy => Print("ChangeOccuredWithTableName over REST", proxy.ChangeOccuredWithTableName(args[0], args[1], args[2])), onError);
       rest.Disconnect();
+
+      var authorized = AuthorizedConnection.Instance();
+      authorized.Call(proxy => Print("TestConnection on the authorization-controlled contract", proxy.TestConnection()), onError);
+      authorized.Disconnect();
 
       var duplex = DuplexConnection.Instance();
       duplex.Connect();

@@ -18,6 +18,7 @@ namespace ZENMETRA.Common.Types.Patterns
 
 namespace ZENMETRA.Common.Types.Exceptions
 {
+  [Serializable]
   public class NExceptionBase : Exception
   {
     public NExceptionBase() { }
