@@ -20,7 +20,6 @@ namespace ZENMETRA.Security.OAuth.Results
 
   public class OAuthIdentityResult
   {
-    public string Identity { get; set; }
   }
 
   public class OAuthSecurityInfoResult

@@ -39,8 +39,6 @@ namespace ZENMETRA.StandInServer
       this.acceptedToken = acceptedToken;
     }
 
-    public int SubscriberCount { get { return subscribers.Count; } }
-
     public NServiceCallResult TestConnection()
     {
       return Answer();
