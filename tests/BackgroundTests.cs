@@ -17,12 +17,7 @@ namespace ZENMETRA.Platform.Services.Client.Tests
         var connection = new TcpConnection { Key = "ScalerTestAddr" };
         connection.Connect();
         connection.Call(proxy => proxy.TestConnection(), error => Assert.Null(error));
-        var deadline = DateTime.Now.AddSeconds(80);
-        while (connection.AfterConnectCount < 3 && DateTime.Now < deadline)
-        {
-          Thread.Sleep(500);
-        }
-        Assert.Equal(3, connection.AfterConnectCount);
+        DuplexTests.WaitFor(() => connection.AfterConnectCount == 3, 80);
         Assert.True(connection.IsReady());
         NServiceCallResult result = null;
         connection.Call(proxy => result = proxy.TestConnection(), error => Assert.Null(error));

@@ -10,15 +10,23 @@ namespace ZENMETRA.Platform.Services.Client.Tests
 {
   public class ServerFixture : IDisposable
   {
-    public readonly StandInServer.StandInServer Server = new StandInServer.StandInServer
+    public readonly StandInServer.StandInServer Server;
+
+    public ServerFixture() : this(new StandInServer.StandInServer
     {
       NetTcpAddress = "net.tcp://127.0.0.1:9101/Test/Service",
       DuplexAddress = "net.tcp://127.0.0.1:9102/Test/Duplex",
       HttpAddress = "http://127.0.0.1:9104/Test/Service",
       RestAddress = "http://127.0.0.1:9105/Test/api"
-    };
+    })
+    {
+    }
 
-    public ServerFixture() { Server.Start(); }
+    protected ServerFixture(StandInServer.StandInServer server)
+    {
+      Server = server;
+      Server.Start();
+    }
 
     public void Dispose() { Server.Stop(); }
   }

@@ -62,19 +62,17 @@ namespace ZENMETRA.Platform.Services.Client.Tests
     }
   }
 
-  public class HeaderServerFixture : IDisposable
+  public class HeaderServerFixture : ServerFixture
   {
-    public readonly StandInServer.StandInServer Server = new StandInServer.StandInServer
+    public HeaderServerFixture() : base(new StandInServer.StandInServer
     {
       NetTcpAddress = "net.tcp://127.0.0.1:9301/Test/Service",
       AuthorizedAddress = "net.tcp://127.0.0.1:9302/Test/Authorized",
       AuthorizedRestAddress = "http://127.0.0.1:9303/Test/Authorized/api",
       AcceptedToken = "good-token"
-    };
-
-    public HeaderServerFixture() { Server.Start(); }
-
-    public void Dispose() { Server.Stop(); }
+    })
+    {
+    }
   }
 
   /// <summary>The token and security-info handlers are process-wide: only this class sets them.</summary>
