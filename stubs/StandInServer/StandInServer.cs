@@ -20,6 +20,8 @@ namespace ZENMETRA.StandInServer
   /// </summary>
   public class StandInServer : IDisposable
   {
+    /// <summary>Mono keeps its HTTP listeners in one static list that isn't thread-safe: servers open and close one at a time.</summary>
+    private static readonly object listenersLock = new object();
     private readonly List<ServiceHost> hosts = new List<ServiceHost>();
     private Timer heartbeat;
 
@@ -74,18 +76,21 @@ namespace ZENMETRA.StandInServer
         heartbeat = null;
       }
       Service.CloseSubscribers();
-      foreach (var host in hosts)
+      lock (listenersLock)
       {
-        try
+        foreach (var host in hosts)
         {
-          host.Close(TimeSpan.FromSeconds(2));
+          try
+          {
+            host.Close(TimeSpan.FromSeconds(2));
+          }
+          catch (Exception)
+          {
+            host.Abort();
+          }
         }
-        catch (Exception)
-        {
-          host.Abort();
-        }
+        hosts.Clear();
       }
-      hosts.Clear();
     }
 
     public void Dispose()
@@ -111,7 +116,10 @@ namespace ZENMETRA.StandInServer
       {
         return;
       }
-      host.Open();
+      lock (listenersLock)
+      {
+        host.Open();
+      }
       hosts.Add(host);
       foreach (var endpoint in host.Description.Endpoints)
       {
