@@ -15,7 +15,6 @@ namespace ZENMETRA.Platform.Services.Client.Tests
     public ServerFixture() : this(new StandInServer.StandInServer
     {
       NetTcpAddress = "net.tcp://127.0.0.1:9101/Test/Service",
-      DuplexAddress = "net.tcp://127.0.0.1:9102/Test/Duplex",
       HttpAddress = "http://127.0.0.1:9104/Test/Service",
       RestAddress = "http://127.0.0.1:9105/Test/api"
     })

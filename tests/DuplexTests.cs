@@ -21,7 +21,7 @@ namespace ZENMETRA.Platform.Services.Client.Tests
       return server;
     }
 
-    public static void WaitFor(Func<bool> condition, int seconds)
+    internal static void WaitFor(Func<bool> condition, int seconds)
     {
       var deadline = DateTime.Now.AddSeconds(seconds);
       while (!condition() && DateTime.Now < deadline)
