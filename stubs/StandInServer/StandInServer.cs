@@ -20,8 +20,11 @@ namespace ZENMETRA.StandInServer
   /// </summary>
   public class StandInServer : IDisposable
   {
-    /// <summary>Mono keeps its HTTP listeners in one static list that isn't thread-safe: servers open and close one at a time.</summary>
-    private static readonly object listenersLock = new object();
+    /// <summary>
+    /// Mono's hosting isn't thread-safe (its HTTP listener table, its configuration reading):
+    /// servers in one process start and stop one at a time.
+    /// </summary>
+    private static readonly object hostingLock = new object();
     private readonly List<ServiceHost> hosts = new List<ServiceHost>();
     private Timer heartbeat;
 
@@ -50,21 +53,24 @@ namespace ZENMETRA.StandInServer
 
     public void Start()
     {
-      Service = new StandInService(ClientValidationTimeoutSecs, AcceptedToken);
-      var host = new ServiceHost(Service);
-      AddEndpoint(host, typeof(INDependencyEnabledRestService), NWcfUtils.InitNetTCPBinding(), NetTcpAddress);
-      AddEndpoint(host, typeof(INDuplexService), NWcfUtils.InitNetTCPBinding(SecurityMode.None, true, true), DuplexAddress);
-      AddEndpoint(host, typeof(INAuthorizedService), NWcfUtils.InitNetTCPBinding(), AuthorizedAddress);
-      AddEndpoint(host, typeof(INService), NWcfUtils.InitBasicHttpBinding(), HttpAddress);
-      host.Description.Behaviors.Add(new NServiceErrorBehaviour { IncludeExceptionDetails = IncludeExceptionDetails });
-      Open(host);
-      var restHost = new WebServiceHost(Service);
-      AddEndpoint(restHost, typeof(INDependencyEnabledRestService), NWcfUtils.InitWebHttpBinding(), RestAddress);
-      AddEndpoint(restHost, typeof(INAuthorizedService), NWcfUtils.InitWebHttpBinding(), AuthorizedRestAddress);
-      restHost.Description.Behaviors.Add(new NRestServiceErrorBehaviour());
-      Open(restHost);
-      var period = TimeSpan.FromSeconds(HeartbeatIntervalSecs > 0 ? HeartbeatIntervalSecs : ClientValidationTimeoutSecs);
-      heartbeat = new Timer(state => Service.SendHeartbeats(), null, period, period);
+      lock (hostingLock)
+      {
+        Service = new StandInService(ClientValidationTimeoutSecs, AcceptedToken);
+        var host = new ServiceHost(Service);
+        AddEndpoint(host, typeof(INDependencyEnabledRestService), NWcfUtils.InitNetTCPBinding(), NetTcpAddress);
+        AddEndpoint(host, typeof(INDuplexService), NWcfUtils.InitNetTCPBinding(SecurityMode.None, true, true), DuplexAddress);
+        AddEndpoint(host, typeof(INAuthorizedService), NWcfUtils.InitNetTCPBinding(), AuthorizedAddress);
+        AddEndpoint(host, typeof(INService), NWcfUtils.InitBasicHttpBinding(), HttpAddress);
+        host.Description.Behaviors.Add(new NServiceErrorBehaviour { IncludeExceptionDetails = IncludeExceptionDetails });
+        Open(host);
+        var restHost = new WebServiceHost(Service);
+        AddEndpoint(restHost, typeof(INDependencyEnabledRestService), NWcfUtils.InitWebHttpBinding(), RestAddress);
+        AddEndpoint(restHost, typeof(INAuthorizedService), NWcfUtils.InitWebHttpBinding(), AuthorizedRestAddress);
+        restHost.Description.Behaviors.Add(new NRestServiceErrorBehaviour());
+        Open(restHost);
+        var period = TimeSpan.FromSeconds(HeartbeatIntervalSecs > 0 ? HeartbeatIntervalSecs : ClientValidationTimeoutSecs);
+        heartbeat = new Timer(state => Service.SendHeartbeats(), null, period, period);
+      }
     }
 
     /// <summary>Subscribers get CloseService before the hosts close.</summary>
@@ -76,7 +82,7 @@ namespace ZENMETRA.StandInServer
         heartbeat = null;
       }
       Service.CloseSubscribers();
-      lock (listenersLock)
+      lock (hostingLock)
       {
         foreach (var host in hosts)
         {
@@ -116,10 +122,7 @@ namespace ZENMETRA.StandInServer
       {
         return;
       }
-      lock (listenersLock)
-      {
-        host.Open();
-      }
+      host.Open();
       hosts.Add(host);
       foreach (var endpoint in host.Description.Endpoints)
       {
