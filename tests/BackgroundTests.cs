@@ -60,13 +60,15 @@ namespace ZENMETRA.Platform.Services.Client.Tests
           }
           catch (ThreadAbortException)
           {
+            // AbortAsyncCalls waits for the call's own clean-up.
+            Thread.Sleep(500);
             aborted.Set();
           }
         }, error => { }, () => { });
         Assert.True(started.WaitOne(TimeSpan.FromSeconds(20)));
         NWcfUtils.AbortAsyncCalls(() => cancelled = true, error => Assert.Null(error));
         Assert.True(cancelled);
-        Assert.True(aborted.WaitOne(TimeSpan.FromSeconds(5)));
+        Assert.True(aborted.WaitOne(0));
         connection.AsyncCall(proxy => laterCall.Set(), error => { }, () => { });
         Assert.False(laterCall.WaitOne(TimeSpan.FromSeconds(1)));
         connection.Disconnect();

@@ -1,8 +1,10 @@
 using System;
 using System.Net;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Xunit;
+using ZENMETRA.Platform.Services.Client.Base;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
 using ZENMETRA.Platform.Services.Client.Utils;
 
@@ -46,6 +48,33 @@ namespace ZENMETRA.Platform.Services.Client.Tests
       Assert.Matches("CorrelationId=[0-9a-f-]{36}; Lang=English", result.CallStatusText);
       connection.Disconnect();
       Assert.False(connection.IsReady());
+    }
+
+    [Fact]
+    public void CallWithOnePooledConnectionDownOpensOnlyTheMissingOneAndDisconnectClosesTheDroppedOne()
+    {
+      var connection = new TcpConnection();
+      connection.Connect();
+      typeof(NWcfClientConnectBase<INService, TcpConnection>)
+        .GetMethod("DisableService", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(int) }, null)
+        .Invoke(connection, new object[] { 0 });
+      connection.Call(proxy => proxy.TestConnection(), error => Assert.Null(error));
+      Assert.Equal(3, connection.AfterConnectCount);
+      connection.Disconnect();
+      Assert.Equal(3, connection.AfterDisconnectCount);
+    }
+
+    [Fact]
+    public void ErrorBehaviourMadeFromConfigurationKeepsItsTypeAndDetailSetting()
+    {
+      var created = new RestErrorBehaviourElement { IncludeExceptionDetails = true }.Create();
+      Assert.IsType<RestErrorBehaviourElement>(created);
+      Assert.True(((NServiceErrorBehaviour)created).IncludeExceptionDetails);
+    }
+
+    class RestErrorBehaviourElement : NRestServiceErrorBehaviour
+    {
+      public object Create() { return CreateBehavior(); }
     }
 
     [Fact]

@@ -11,10 +11,12 @@ namespace ZENMETRA.Platform.Services.Client.Tests
   {
     public string Key = "TcpTestAddr";
     public int AfterConnectCount;
+    public int AfterDisconnectCount;
 
     public TcpConnection()
     {
       AfterConnect += () => AfterConnectCount++;
+      AfterDisconnect += () => AfterDisconnectCount++;
     }
 
     protected override int GetNumberOfConnections() { return 2; }

@@ -34,9 +34,11 @@ namespace ZENMETRA.Platform.Services.Client.Base
                 return;
             }
             timer.Enabled = false;
-            if (evCheckAliveExpired.Assigned())
+            // Read once, so a handler removed on another thread can't leave a null to invoke.
+            var handler = evCheckAliveExpired;
+            if (handler.Assigned())
             {
-                evCheckAliveExpired();
+                handler();
             }
         }
 
@@ -78,9 +80,10 @@ namespace ZENMETRA.Platform.Services.Client.Base
         /// </summary>
         public void CloseService()
         {
-            if (evCheckAliveExpired.Assigned())
+            var handler = evCheckAliveExpired;
+            if (handler.Assigned())
             {
-                evCheckAliveExpired();
+                handler();
             }
         }
 

@@ -43,6 +43,11 @@ namespace ZENMETRA.Platform.Services.Client.Base
     /// </summary>
     private RefCountObject[] refCountObject = new RefCountObject[] {};
 
+    /// <summary>
+    /// Lock for replacing refCountObject; the array itself is replaced, so it can't be the lock.
+    /// </summary>
+    private readonly object refCountObjectLocker = new object();
+
     private readonly List<RefCountObject> refCountObjectCleanerList
       = new List<RefCountObject>();
 
@@ -214,7 +219,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
 
     private void AddService(T svcRef)
     {
-      lock (refCountObject)
+      lock (refCountObjectLocker)
       {
         var idx = -1;
         var robjectWithLessConn = GetLeastUsedObject(out idx);
@@ -413,10 +418,16 @@ namespace ZENMETRA.Platform.Services.Client.Base
             }
             finally
             {
-              // Connections still queued for closing are dropped from the list here, not closed by
-              // the closer.
+              // Connections still queued for closing are closed here, as the closer would.
               lock (refCountObjectCleanerList)
               {
+                foreach (var cleaned in refCountObjectCleanerList)
+                {
+                  if (cleaned.SvcRef.Assigned())
+                  {
+                    NWcfUtils.CloseConnection((ICommunicationObject)cleaned.SvcRef);
+                  }
+                }
                 refCountObjectCleanerList.Clear();
               }
               connectionCloser = null;
@@ -650,6 +661,11 @@ namespace ZENMETRA.Platform.Services.Client.Base
           ex = ex.InnerException ?? ex;
           throw ex;
         }
+        finally
+        {
+          // Every task has ended here, so none waits on the event any more.
+          manualResetCtrl.Dispose();
+        }
         //Atribui o endereço
         lock (addrList)
         {
@@ -824,7 +840,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
     }
     public virtual void Connect(string address = "")
     {
-      ConnectToService(address);
+      ConnectToService(address, true);
     }
 
     public virtual void Disconnect()
@@ -859,7 +875,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
     public bool CheckIfConnected()
     {
       return IsReady() ||
-             ConnectToService();
+             ConnectToService("", true);
     }
 
     public virtual void Call(NWcfUtils.CallDelegate<T> callDelegate, NWcfUtils.ErrorDelegate errorDlg,
@@ -951,7 +967,14 @@ namespace ZENMETRA.Platform.Services.Client.Base
 
     ~NWcfClientConnectBase()
     {
-      Disconnect();
+      try
+      {
+        Disconnect();
+      }
+      catch (Exception)
+      {
+        // Already logged by Internal_TryCloseConnection; an exception here would end the process.
+      }
     }
     #endregion
     #region Connection Scaler handlers

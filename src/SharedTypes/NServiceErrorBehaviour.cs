@@ -25,7 +25,10 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
 
         protected override object CreateBehavior()
         {
-            return new NServiceErrorBehaviour();
+            // The configured type (the REST subclass too) and its setting carry over.
+            var behaviour = (NServiceErrorBehaviour)Activator.CreateInstance(GetType());
+            behaviour.IncludeExceptionDetails = IncludeExceptionDetails;
+            return behaviour;
         }
 
         #endregion

@@ -640,6 +640,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
             }
             catch (Exception exception)
             {
+                ex = exception;
                 if (errorHandler.Assigned())
                 {
                     errorHandler(CheckIfKnownException(exception, hostAddress));
@@ -653,7 +654,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                     afterExecuteHandler();
                 }
             }
-            // False when the last attempt left an exception.
+            // False when the last attempt, or a handler, left an exception.
             return ex.NotAssigned();
         }
 
@@ -757,8 +758,9 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                     }
                 }
             }, ct.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-            // Stored so AbortAsyncCalls can wait for it.
-            StoreTask(task);
+            // Stored so AbortAsyncCalls can wait for it: this ends when the call has ended, or when the
+            // task was cancelled before it started (Mono never ends a task whose thread was aborted).
+            StoreTask(Task.WhenAny(task, tcs.Task));
         }
 
         /// <summary>
@@ -773,7 +775,9 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                 {
                     // With false, every registered callback runs even if one throws.
                     ct.Cancel(false);
-                    Task.WaitAll(taskList.ToArray(), ct.Token);
+                    // The token is already cancelled, so it can't bound the wait.
+                    Task.WaitAll(taskList.ToArray());
+                    successHandler();
                 }
                 catch (Exception e)
                 {
