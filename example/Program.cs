@@ -5,6 +5,7 @@ using System;
 using System.ServiceModel;
 using System.Threading;
 using ZENMETRA.Common.Utils.Settings;
+using ZENMETRA.Platform.Services.Client;
 using ZENMETRA.Platform.Services.Client.Base;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
 using ZENMETRA.Platform.Services.Client.Utils;
@@ -33,7 +34,7 @@ namespace ZENMETRA.Example
   }
 
   /// <summary>The service's contract whose connections need authorization, as the client declares it.</summary>
-  [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INAuthorizedService")]
+  [ServiceContract(Namespace = Namespaces.Services, Name = "INAuthorizedService")]
   [AuthorizationControlledConnect]
   public interface INAuthorizedService : INRestService
   {

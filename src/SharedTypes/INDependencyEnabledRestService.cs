@@ -8,7 +8,7 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     /// <summary>
     /// Inherits INRestService, so ping, api-docs and TestConnection come with this contract.
     /// </summary>
-    [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INDependencyEnabledRestService")]
+    [ServiceContract(Namespace = Namespaces.Services, Name = "INDependencyEnabledRestService")]
     public interface INDependencyEnabledRestService : INRestService
     {
         /// <summary>

@@ -7,7 +7,7 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     /// <summary>
     /// Provides base methods for rest services.
     /// </summary>
-    [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INRestService")]
+    [ServiceContract(Namespace = Namespaces.Services, Name = "INRestService")]
     public interface INRestService : INService
     {
         /// <summary>

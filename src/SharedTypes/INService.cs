@@ -6,7 +6,7 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     /// <summary>
     /// Provides base methods for services.
     /// </summary>
-    [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INService")]
+    [ServiceContract(Namespace = Namespaces.Services, Name = "INService")]
     public interface INService
     {
         /// <summary>

@@ -5,7 +5,7 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     /// <summary>
     /// OK is 0, so the default value reads as OK.
     /// </summary>
-    [DataContract(Name = "NServiceCallStatus", Namespace = "http://www.vendor.example/ZENMETRA/Services/")]
+    [DataContract(Name = "NServiceCallStatus", Namespace = Namespaces.Services)]
     public enum NServiceCallStatus
     {
         [EnumMember]

@@ -10,6 +10,7 @@ using System.ServiceModel.Web;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
+using ZENMETRA.Platform.Services.Client.Constants;
 using ZENMETRA.Platform.Services.Client.Exceptions;
 using ZENMETRA.Platform.Services.Client.Resource;
 using ZENMETRA.Common.Utils.Extensions;
@@ -155,13 +156,13 @@ namespace ZENMETRA.Platform.Services.Client.Utils
         /// </summary>
         public static string GetTokenFromHeader()
         {
-            var authorization = FromHeader("Authorization");
+            var authorization = FromHeader(StringConstants.Authorization);
             if (!authorization.Assigned())
             {
                 return null;
             }
             // Replace is case-sensitive and removes every "Bearer" in the value.
-            return authorization.Replace("Bearer", string.Empty).Trim();
+            return authorization.Replace(StringConstants.Bearer, string.Empty).Trim();
         }
 
         public static Uri GetEndpointDiscoveryScopeKey(string key)

@@ -11,6 +11,8 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Common.Utils.Serialization;
+using ZENMETRA.Platform.Services.Client;
+using ZENMETRA.Platform.Services.Client.Constants;
 using ZENMETRA.Platform.Services.Client.SharedTypes;
 using ZENMETRA.Platform.Services.Client.Utils;
 using ZENMETRA.Platform.Services.Hosting.Attributes;
@@ -19,7 +21,7 @@ using ZENMETRA.Security.OAuth.Results;
 namespace ZENMETRA.StandInServer
 {
   /// <summary>A contract whose connections need authorization.</summary>
-  [ServiceContract(Namespace = "http://www.vendor.example/ZENMETRA/Services/", Name = "INAuthorizedService")]
+  [ServiceContract(Namespace = Namespaces.Services, Name = "INAuthorizedService")]
   [AuthorizationControlledConnect]
   public interface INAuthorizedService : INRestService
   {
@@ -175,11 +177,11 @@ namespace ZENMETRA.StandInServer
         var json = NSerializer.JSONSimple.Serialize(result);
         if (isRest)
         {
-          WebOperationContext.Current.OutgoingResponse.Headers["AuthenticationResult"] = Uri.EscapeDataString(json);
+          WebOperationContext.Current.OutgoingResponse.Headers[StringConstants.AuthenticationResult] = Uri.EscapeDataString(json);
         }
         else
         {
-          context.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader("AuthenticationResult", string.Empty, json));
+          context.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(StringConstants.AuthenticationResult, string.Empty, json));
         }
         if (!authorized)
         {

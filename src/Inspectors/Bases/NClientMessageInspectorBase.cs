@@ -2,6 +2,7 @@ using ZENMETRA.Common.Localization.Extensions;
 using ZENMETRA.Common.Types.Patterns;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Common.Utils.Serialization;
+using ZENMETRA.Platform.Services.Client.Constants;
 using ZENMETRA.Platform.Services.Client.Utils;
 using ZENMETRA.Security.OAuth;
 using ZENMETRA.Security.OAuth.Results;
@@ -36,7 +37,7 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
         /// </summary>
         public void AfterReceiveReply(ref System.ServiceModel.Channels.Message reply, object correlationState)
         {
-            var result = FromHeader(ref reply, "AuthenticationResult");
+            var result = FromHeader(ref reply, StringConstants.AuthenticationResult);
             if (result.NotAssigned())
             {
                 return;
@@ -63,24 +64,24 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
 
                     // An existing correlation id is reused so chained calls share one id. Only
                     // when none exists is a new GUID started.
-                    var correlationId = FromHeader("CorrelationId");
+                    var correlationId = FromHeader(StringConstants.CorrelationId);
                     if (correlationId.NotAssigned())
                     {
                         correlationId = Guid.NewGuid().ToString();
                     }
-                    AddToHeader(ref request, "CorrelationId", correlationId);
+                    AddToHeader(ref request, StringConstants.CorrelationId, correlationId);
 
 
-                    var lang = FromHeader("Lang");
+                    var lang = FromHeader(StringConstants.Lang);
                     if (lang.Assigned())
                     {
-                        AddToHeader(ref request, "Lang", lang);
+                        AddToHeader(ref request, StringConstants.Lang, lang);
                     }
                     else
                     {
                         // Without an existing Lang value, the current thread's UI culture decides
                         // the language.
-                        AddToHeader(ref request, "Lang", Thread.CurrentThread.CurrentUICulture.CultureInfoToLanguageTypeEnum().ToString());
+                        AddToHeader(ref request, StringConstants.Lang, Thread.CurrentThread.CurrentUICulture.CultureInfoToLanguageTypeEnum().ToString());
                     }
 
                     // A token that resolves to identity info is sent as IdentityInfo. The raw
@@ -93,27 +94,27 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
                         identityInfoResult = OAuthIdentityManager.GetIdentityInfo(serializedAuthentication, false);
                         if (identityInfoResult.Assigned())
                         {
-                            AddToHeader(ref request, "IdentityInfo", SerializerFactory.JSONSimple.Serialize<OAuthIdentityResult>(identityInfoResult));
+                            AddToHeader(ref request, StringConstants.IdentityInfo, SerializerFactory.JSONSimple.Serialize<OAuthIdentityResult>(identityInfoResult));
                         }
                     }
 
                     if (serializedAuthentication.Assigned() && identityInfoResult.NotAssigned())
                     {
-                        AddToHeader(ref request, "Authorization", string.Format("Bearer {0}", serializedAuthentication));
+                        AddToHeader(ref request, StringConstants.Authorization, string.Format(StringConstants.BearerFormat, serializedAuthentication));
                     }
                     else if (identityInfoResult.NotAssigned())
                     {
                         var tkr = OAuthIdentityManager.Fire_OnGetToken();
                         if (tkr.Assigned() && tkr.AccessToken.Assigned())
                         {
-                            AddToHeader(ref request, "Authorization", string.Format("Bearer {0}", tkr.AccessToken));
+                            AddToHeader(ref request, StringConstants.Authorization, string.Format(StringConstants.BearerFormat, tkr.AccessToken));
                         }
                     }
 
-                    var securityInfo = FromHeader("AuthenticationSecurityInfo");
+                    var securityInfo = FromHeader(StringConstants.AuthenticationSecurityInfo);
                     if (securityInfo.Assigned())
                     {
-                        AddToHeader(ref request, "AuthenticationSecurityInfo", securityInfo);
+                        AddToHeader(ref request, StringConstants.AuthenticationSecurityInfo, securityInfo);
                     }
                     else
                     {
@@ -121,7 +122,7 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
                         if (secInfo.Assigned() && secInfo.SecurityId.Assigned() && secInfo.SecuritySecret.Assigned())
                         {
                             // Sent as "id|secret", and only when both parts are present.
-                            AddToHeader(ref request, "AuthenticationSecurityInfo", secInfo.SecurityId.Value.ToString() + "|" + secInfo.SecuritySecret.Value.ToString());
+                            AddToHeader(ref request, StringConstants.AuthenticationSecurityInfo, secInfo.SecurityId.Value.ToString() + "|" + secInfo.SecuritySecret.Value.ToString());
                         }
                     }
 
