@@ -99,8 +99,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
     #region private methods
     private int ActiveConnectionCount()
     {
-      var ffiltered = refCountObject.Where(rc => rc.Enabled);
-      return ffiltered.Count();
+      return refCountObject.Where(rc => rc.Enabled).Count();
     }
 
     private bool ConnectionCountMet()
@@ -111,16 +110,13 @@ namespace ZENMETRA.Platform.Services.Client.Base
     private T GetAnyWcfService()
     {
       T lresult = default(T);
-      var icount = -1;
       foreach (RefCountObject refObject in refCountObject)
       {
-        icount++;
         lock (refObject)
         {
-          var robject = (RefCountObject)refObject;
-          if (robject.Enabled)
+          if (refObject.Enabled)
           {
-            lresult = robject.SvcRef;
+            lresult = refObject.SvcRef;
             break;
           }
         }
@@ -138,7 +134,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
         return default(T);
       }
 
-      return ((RefCountObject)refCountObject.GetValue(index)).SvcRef;
+      return refCountObject[index].SvcRef;
     }
 
     private int GetWcfServiceIndex(T svcRef)
@@ -153,16 +149,16 @@ namespace ZENMETRA.Platform.Services.Client.Base
       var icount = -1;
       // The search starts just below long.MaxValue, so an entry whose count has reached that value
       // is never chosen. If no entry is enabled, the result is null and index is -1.
-      var soma = long.MaxValue - 1;
+      var lowestCount = long.MaxValue - 1;
       foreach (var robject in refCountObject)
       {
         icount++;
         if (robject.Enabled)
         {
           var robjectCount = robject.Count;
-          if (robjectCount >= soma) continue;
+          if (robjectCount >= lowestCount) continue;
 
-          soma = robjectCount;
+          lowestCount = robjectCount;
           lMin = robject;
           index = icount;
         }
@@ -181,16 +177,16 @@ namespace ZENMETRA.Platform.Services.Client.Base
     {
       var lMaxIdx = -1;
       var icount = -1;
-      var soma = 0L;
+      var highestCount = 0L;
       foreach (var robject in refCountObject)
       {
         icount++;
         if (robject.Enabled)
         {
           var robjectCount = robject.Count;
-          if (robjectCount <= soma) continue;
+          if (robjectCount <= highestCount) continue;
 
-          soma = robjectCount;
+          highestCount = robjectCount;
           lMaxIdx = icount;
         }
       }
@@ -214,7 +210,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
         return;
       }
 
-      ((RefCountObject)refCountObject.GetValue(index)).Disable();
+      refCountObject[index].Disable();
     }
 
     private void AddService(T svcRef)
@@ -234,8 +230,8 @@ namespace ZENMETRA.Platform.Services.Client.Base
         // The array is replaced, not changed in place, so readers that loop over the old array
         // never see it change. Disabled entries are dropped here and queued on the cleaner list,
         // which closes them later.
-        var ffiltered = new List<RefCountObject>(refCountObject);
-        ffiltered.RemoveAll(rco =>
+        var filtered = new List<RefCountObject>(refCountObject);
+        filtered.RemoveAll(rco =>
         {
           var res = !rco.Enabled;
           if (res)
@@ -248,14 +244,14 @@ namespace ZENMETRA.Platform.Services.Client.Base
 
           return res;
         });
-        ffiltered.Add(new RefCountObject(svcRef, minCount));
-        refCountObject = ffiltered.ToArray();
+        filtered.Add(new RefCountObject(svcRef, minCount));
+        refCountObject = filtered.ToArray();
       }
     }
 
     private void IncrementService(int index)
     {
-      ((RefCountObject)refCountObject.GetValue(index)).IncRef();
+      refCountObject[index].IncRef();
     }
 
     /// <summary>
@@ -541,15 +537,13 @@ namespace ZENMETRA.Platform.Services.Client.Base
                 NSingleton<NTrace>.Instance().Info(message);
               }
 
-              var address = addr;
-
               TryCloseConnection(tmpService);
               // Only a connection opened at the top level reconnects after a fault, and it does so
               // once. A nested call has a recurseCount of 1 and rethrows its own failures instead
               // of wrapping them.
               if (recurseCount < 1)
               {
-                addr = Internal_ConnectToService(address, recurseCount + 1);
+                addr = Internal_ConnectToService(addr, recurseCount + 1);
               }
             }
           }
@@ -764,7 +758,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
     }
     #endregion
 
-    #region internal internal virtual methods
+    #region internal virtual methods
     internal virtual string ProtocolPrefix()
     {
       return "net.tcp:";
@@ -902,7 +896,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
                     () =>
                     {
                       //it is not always you need a notification
-                    }, ReconnectToCommuncationService, () => DoDisconnect(), maxRetries, closeConnectionAfterCall,
+                    }, ReconnectToCommunicationService, () => DoDisconnect(), maxRetries, closeConnectionAfterCall,
                     GetNumberOfConnections()
               );
     }
@@ -931,7 +925,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
                           () =>
                           {
                             //it is not always you need a notification
-                          }, ReconnectToHttpCommuncationService, () => DoDisconnect(), maxRetries, closeConnectionAfterCall,
+                          }, ReconnectToHttpCommunicationService, () => DoDisconnect(), maxRetries, closeConnectionAfterCall,
                           GetNumberOfConnections()
           );
       }
@@ -989,36 +983,36 @@ namespace ZENMETRA.Platform.Services.Client.Base
     object connectionScalerLocker = new object();
     #endregion
     #region intermediate methods
-    ICommunicationObject ReconnectToCommuncationService(out string hostAddress)
+    ICommunicationObject ReconnectToCommunicationService(out string hostAddress)
     {
       var isConnected = CheckIfConnected();
       hostAddress = isConnected ? EndPointAddress() : string.Empty;
       int index = -1;
-      var refCount = isConnected ? GetWcfService(out index) as ICommunicationObject : null;
+      var channel = isConnected ? GetWcfService(out index) as ICommunicationObject : null;
 
-      if (refCount.Assigned())
+      if (channel.Assigned())
       {
         // The chosen connection's count is raised, so the next least-used search prefers another
         // one.
         IncrementService(index);
       }
 
-      return refCount;
+      return channel;
     }
 
-    ICommunicationObject ReconnectToHttpCommuncationService(out string hostAddress)
+    ICommunicationObject ReconnectToHttpCommunicationService(out string hostAddress)
     {
       var isConnected = CheckIfConnected();
       hostAddress = isConnected ? EndPointAddress() : string.Empty;
       int index = -1;
-      var refCount = isConnected ? GetWcfService(out index) as ICommunicationObject : null;
+      var channel = isConnected ? GetWcfService(out index) as ICommunicationObject : null;
 
-      if (refCount.Assigned())
+      if (channel.Assigned())
       {
         IncrementService(index);
       }
 
-      return refCount;
+      return channel;
     }
     #endregion
   }
