@@ -22,8 +22,8 @@ namespace ZENMETRA.Platform.Services.Client.Base
         {
             // Lock-free add: the combine is retried until no other thread swapped the delegate in
             // between, so concurrent subscriptions are never lost.
-            add { CheckAliveExpiredHandler comparand; var sndValue = evCheckAliveExpired; do { comparand = sndValue; var newValue = (CheckAliveExpiredHandler)Delegate.Combine(comparand, value); sndValue = Interlocked.CompareExchange(ref evCheckAliveExpired, newValue, comparand); } while (sndValue != comparand); }
-            remove { CheckAliveExpiredHandler comparand; var sndValue = evCheckAliveExpired; do { comparand = sndValue; var newValue = (CheckAliveExpiredHandler)Delegate.Remove(comparand, value); sndValue = Interlocked.CompareExchange(ref evCheckAliveExpired, newValue, comparand); } while (sndValue != comparand); }
+            add { CheckAliveExpiredHandler comparand; var currentValue = evCheckAliveExpired; do { comparand = currentValue; var newValue = (CheckAliveExpiredHandler)Delegate.Combine(comparand, value); currentValue = Interlocked.CompareExchange(ref evCheckAliveExpired, newValue, comparand); } while (currentValue != comparand); }
+            remove { CheckAliveExpiredHandler comparand; var currentValue = evCheckAliveExpired; do { comparand = currentValue; var newValue = (CheckAliveExpiredHandler)Delegate.Remove(comparand, value); currentValue = Interlocked.CompareExchange(ref evCheckAliveExpired, newValue, comparand); } while (currentValue != comparand); }
         }
 
         private void timer_Elapsed(object sender, ElapsedEventArgs e)

@@ -21,8 +21,8 @@ namespace ZENMETRA.Platform.Services.Client.Base
 
         public event ConnectionErrorHandler ConnectionError
         {
-            add { ConnectionErrorHandler comparand; var sndValue = evConnectionError; do { comparand = sndValue; var newValue = (ConnectionErrorHandler)Delegate.Combine(comparand, value); sndValue = Interlocked.CompareExchange(ref evConnectionError, newValue, comparand); } while (sndValue != comparand); }
-            remove { ConnectionErrorHandler comparand; var sndValue = evConnectionError; do { comparand = sndValue; var newValue = (ConnectionErrorHandler)Delegate.Remove(comparand, value); sndValue = Interlocked.CompareExchange(ref evConnectionError, newValue, comparand); } while (sndValue != comparand); }
+            add { ConnectionErrorHandler comparand; var currentValue = evConnectionError; do { comparand = currentValue; var newValue = (ConnectionErrorHandler)Delegate.Combine(comparand, value); currentValue = Interlocked.CompareExchange(ref evConnectionError, newValue, comparand); } while (currentValue != comparand); }
+            remove { ConnectionErrorHandler comparand; var currentValue = evConnectionError; do { comparand = currentValue; var newValue = (ConnectionErrorHandler)Delegate.Remove(comparand, value); currentValue = Interlocked.CompareExchange(ref evConnectionError, newValue, comparand); } while (currentValue != comparand); }
         }
 
         private bool disconnectRequested;

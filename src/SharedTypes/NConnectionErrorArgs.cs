@@ -7,10 +7,10 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     /// </summary>
     public class NConnectionErrorArgs : EventArgs
     {
-        internal NConnectionErrorArgs(Exception ex, double reconnectThresHold)
+        internal NConnectionErrorArgs(Exception ex, double reconnectThreshold)
         {
             Error = ex;
-            ReconnectThreshold = reconnectThresHold;
+            ReconnectThreshold = reconnectThreshold;
         }
 
         public Exception Error { get; private set; }

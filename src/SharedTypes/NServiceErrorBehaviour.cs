@@ -40,13 +40,13 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
             var faultCode = System.ServiceModel.FaultCode.CreateReceiverFaultCode("FaultedException", "ZENMETRA.Service.Error");
             // With IncludeExceptionDetails the fault carries an ExceptionDetail, including stack
             // and inner exceptions. Otherwise it carries only the message.
-            var faultReason = IncludeExceptionDetails ?
+            var faultException = IncludeExceptionDetails ?
                                                         new FaultException<ExceptionDetail>(new ExceptionDetail(error), error.Message, faultCode)
                                                         :
                                                         new FaultException(error.Message, faultCode);
 
-            var messageFault = faultReason.CreateMessageFault();
-            return Message.CreateMessage(version, messageFault, faultReason.Action);
+            var messageFault = faultException.CreateMessageFault();
+            return Message.CreateMessage(version, messageFault, faultException.Action);
         }
         public bool HandleError(Exception error)
         {
@@ -93,8 +93,7 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
         /// </summary>
         protected override Message CreateFaultedMessage(Exception error, MessageVersion version)
         {
-            WebOperationContext current = WebOperationContext.Current;
-            return current.CreateJsonResponse(new NServiceCallResult(error));
+            return WebOperationContext.Current.CreateJsonResponse(new NServiceCallResult(error));
         }
     }
 }

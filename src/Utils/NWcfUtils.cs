@@ -31,7 +31,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
         /// Shared by all calls started through AsyncCall, so cancelling it affects every pending
         /// and running background call at once.
         /// </summary>
-        private static CancellationTokenSource ct = new CancellationTokenSource();
+        private static CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
         /// <summary>
         /// Holds the background tasks from AsyncCall and is read or changed only while taskListObj
@@ -708,23 +708,21 @@ namespace ZENMETRA.Platform.Services.Client.Utils
             var tcs = new TaskCompletionSource<object>();
             var task = Task.Factory.StartNew(delegate
             {
-                ErrorDelegate ef = null;
+                ErrorDelegate errorRouter = null;
                 try
                 {
                     // A call started after cancellation does nothing.
-                    if (ct.IsCancellationRequested)
+                    if (cancellationSource.IsCancellationRequested)
                     {
                         tcs.TrySetCanceled();
                     }
                     else
                     {
-                        using (ct.Token.Register(Thread.CurrentThread.Abort))
+                        using (cancellationSource.Token.Register(Thread.CurrentThread.Abort))
                         {
-                            var cb = codeBlock;
-                            var mh = messageHandler;
-                            if (ef == null)
+                            if (errorRouter == null)
                             {
-                                ef = delegate(Exception error)
+                                errorRouter = delegate(Exception error)
                                 {
                                     if (connectionErrorHandler.NotAssigned())
                                     {
@@ -739,7 +737,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                                     }
                                 };
                             }
-                            SynchCall(cb, mh, ef, isDuplex, beforeExecuteHandler, afterExecuteHandler, reconnectHandler,
+                            SynchCall(codeBlock, messageHandler, errorRouter, isDuplex, beforeExecuteHandler, afterExecuteHandler, reconnectHandler,
                                 disconnectHandler, maxRetries, closeConAfterCall, connectionCount);
                             tcs.SetResult(null);
                         }
@@ -749,7 +747,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                 {
                     // A cancel request or thread abort during the call counts as cancellation
                     // rather than failure.
-                    if (ct.IsCancellationRequested || exception is ThreadAbortException)
+                    if (cancellationSource.IsCancellationRequested || exception is ThreadAbortException)
                     {
                         tcs.TrySetCanceled();
                     }
@@ -758,7 +756,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                         tcs.TrySetException(exception);
                     }
                 }
-            }, ct.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }, cancellationSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             // Stored so AbortAsyncCalls can wait for it: this ends when the call has ended, or when the
             // task was cancelled before it started (Mono never ends a task whose thread was aborted).
             StoreTask(Task.WhenAny(task, tcs.Task));
@@ -775,7 +773,7 @@ namespace ZENMETRA.Platform.Services.Client.Utils
                 try
                 {
                     // With false, every registered callback runs even if one throws.
-                    ct.Cancel(false);
+                    cancellationSource.Cancel(false);
                     // The token is already cancelled, so it can't bound the wait.
                     Task.WaitAll(taskList.ToArray());
                     successHandler();

@@ -42,10 +42,10 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
             {
                 return;
             }
-            var oatr = SerializerFactory.JSONSimple.Deserialize<OAuthTokenResult>(result);
-            if (oatr.ResultType != OAuthResultTypes.Success)
+            var authenticationResult = SerializerFactory.JSONSimple.Deserialize<OAuthTokenResult>(result);
+            if (authenticationResult.ResultType != OAuthResultTypes.Success)
             {
-                throw new Exceptions.NServiceAuthorizationException(oatr.ResultMessage);
+                throw new Exceptions.NServiceAuthorizationException(authenticationResult.ResultMessage);
             }
         }
 
@@ -104,10 +104,10 @@ namespace ZENMETRA.Platform.Services.Client.Inspectors.Bases
                     }
                     else if (identityInfoResult.NotAssigned())
                     {
-                        var tkr = OAuthIdentityManager.Fire_OnGetToken();
-                        if (tkr.Assigned() && tkr.AccessToken.Assigned())
+                        var tokenResult = OAuthIdentityManager.Fire_OnGetToken();
+                        if (tokenResult.Assigned() && tokenResult.AccessToken.Assigned())
                         {
-                            AddToHeader(ref request, StringConstants.Authorization, string.Format(StringConstants.BearerFormat, tkr.AccessToken));
+                            AddToHeader(ref request, StringConstants.Authorization, string.Format(StringConstants.BearerFormat, tokenResult.AccessToken));
                         }
                     }
 
