@@ -301,6 +301,25 @@ namespace ZENMETRA.Platform.Services.Client.Base
     }
 
     /// <summary>
+    /// Closes the connections that AddService queued after they were disabled, then empties the
+    /// queue.
+    /// </summary>
+    private void CloseQueuedConnections()
+    {
+      lock (refCountObjectCleanerList)
+      {
+        foreach (var cleaned in refCountObjectCleanerList)
+        {
+          if (cleaned.SvcRef.Assigned())
+          {
+            NWcfUtils.CloseConnection((ICommunicationObject)cleaned.SvcRef);
+          }
+        }
+        refCountObjectCleanerList.Clear();
+      }
+    }
+
+    /// <summary>
     /// Initialize the Connection Scaler 
     /// </summary>
     private void InitConnectionScaler()
@@ -321,20 +340,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
 
             // Every 4 minutes this closes the connections that AddService queued after they were
             // disabled, then empties the queue.
-            lCloserMethod = () =>
-            {
-              lock (refCountObjectCleanerList)
-              {
-                foreach (var cleaned in refCountObjectCleanerList)
-                {
-                  if (cleaned.SvcRef.Assigned())
-                  {
-                    NWcfUtils.CloseConnection((ICommunicationObject)cleaned.SvcRef);
-                  }
-                }
-                refCountObjectCleanerList.Clear();
-              }
-            };
+            lCloserMethod = CloseQueuedConnections;
 
             connectionCloser = lCloserMethod.PeriodicTask(TimeSpan.FromMinutes(4), connectionCloserToken);
 
@@ -415,17 +421,7 @@ namespace ZENMETRA.Platform.Services.Client.Base
             finally
             {
               // Connections still queued for closing are closed here, as the closer would.
-              lock (refCountObjectCleanerList)
-              {
-                foreach (var cleaned in refCountObjectCleanerList)
-                {
-                  if (cleaned.SvcRef.Assigned())
-                  {
-                    NWcfUtils.CloseConnection((ICommunicationObject)cleaned.SvcRef);
-                  }
-                }
-                refCountObjectCleanerList.Clear();
-              }
+              CloseQueuedConnections();
               connectionCloser = null;
               connectionCloserTokenSource = null;
             }
